@@ -191,8 +191,7 @@ namespace DskCapSk
 			if( this.tbox_DbgLog.Text.Length > 32700 )
 				this.menu_LogDelete.PerformClick();
 
-			// hh is the 12-hour clock with no AM/PM, so 01:00 and 13:00 both show as 01.
-			string add = string.Format("{0:hh}:{0:mm}:{0:ss} {1}\n",DateTime.Now,log);
+			string add = string.Format("{0:HH}:{0:mm}:{0:ss} {1}\n",DateTime.Now,log);
 
 			// ログ追加
 			this.tbox_DbgLog.AppendText(add);

@@ -22,6 +22,12 @@ namespace DskCapSk.Capture
 		private Rectangle _cap_scaled_rect;
 		private byte[] _buf = new byte[StreamBufferSize];
 
+		public CaptureDriver()
+		{
+			_image_buf = new Bitmap(1, 1);
+			_cap_image = new Bitmap(1, 1);
+		}
+
 		// public properties
 		public string GetCaptureFileName
 		{
@@ -286,6 +292,14 @@ namespace DskCapSk.Capture
 		private bool _end_set = false;		// end position was setted
 		private int _win_hdl;				// window handle
 		private NativeMethods.RECT _win_rect;				// for setting the window
+
+		public CaptureRegion(DskCapSkMainForm owner)
+		{
+			_owner = owner;
+			_sc_width = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
+			_sc_height = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Height;
+			CaptureMode = CaptureModes.FullScreen;
+		}
 
 		public CaptureModes CaptureMode
 		{
