@@ -71,6 +71,21 @@ namespace DskCapSk.Skype
         }
         
         /// <summary>
+        /// Skype API に接続 (接続できなければ例外)
+        /// </summary>
+        public void Connect()
+        {
+            _skp_acc = new SKYPEAPILib.AccessClass();
+            _skp_conv = new SKYPEAPILib.ConversionClass();
+            _skp_acc.APIStatusChanged += new APIStatusChangedEventHandler(_skp_acc_APIStatusChanged);
+            _skp_acc.ConnectionStatusChanged += new ConnectionStatusChangedEventHandler(_skp_acc_ConnectionStatusChanged);
+            _skp_acc.AppStreamOpened += new AppStreamEventHandler(_skp_acc_AppStreamOpened);
+            _skp_acc.AppStreamClosed += new AppStreamEventHandler(_skp_acc_AppStreamClosed);
+            _skp_acc.AppDataReceived += new AppDataReceivedEventHandler(_skp_acc_AppDataReceived);
+            _skp_acc.Connect();
+        }
+
+        /// <summary>
         /// 接続可能なユーザのハンドルを取得
         /// </summary>
         /// <returns>ハンドルの文字列コレクション</returns>
