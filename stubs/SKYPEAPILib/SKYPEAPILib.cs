@@ -271,6 +271,7 @@ namespace SKYPEAPILib
 		private readonly string _id;
 		private readonly User _user;
 		private int _closed = 0;
+		private readonly ManualResetEvent _ended = new ManualResetEvent(false);
 
 		internal App2AppStream(AccessClass access, App2App app, TcpClient client, string id,
 			string handle)
@@ -308,6 +309,7 @@ namespace SKYPEAPILib
 				catch (Exception)
 				{
 				}
+				_ended.Set();
 				Close();
 			});
 		}
@@ -321,8 +323,21 @@ namespace SKYPEAPILib
 			}
 		}
 
+		// The other side closes when it sees the end and has posted its AppStreamClosed, so
+		// whatever this side does after Disconnect reaches it after that event.
 		public void Disconnect()
 		{
+			try
+			{
+				_client.Client.Shutdown(SocketShutdown.Send);
+			}
+			catch (SocketException)
+			{
+			}
+			catch (ObjectDisposedException)
+			{
+			}
+			_ended.WaitOne(1000);
 			Close();
 		}
 
@@ -330,8 +345,8 @@ namespace SKYPEAPILib
 		{
 			if (Interlocked.Exchange(ref _closed, 1) != 0)
 				return;
-			_client.Close();
 			_access.RaiseStreamClosed(_app, this);
+			_client.Close();
 		}
 	}
 }
