@@ -1392,7 +1392,11 @@ namespace DskCapSk
 				if (file_name != null)
 				{
 					// Opens the received file with whatever program is associated with its type.
-					Process.Start(file_name);	// 既関連付け動作
+					// Mono's shell execute only starts programs, so there xdg-open is asked.
+					if (Environment.OSVersion.Platform == PlatformID.Unix)
+						Process.Start("xdg-open", file_name);
+					else
+						Process.Start(file_name);	// 既関連付け動作
 				}
 			}
 		}
