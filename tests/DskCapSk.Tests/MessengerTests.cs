@@ -15,12 +15,8 @@ namespace DskCapSk.Tests
 		[Fact]
 		public void UserListShowsTheOtherUserAndAStreamOpensAndClosesOnBothSides()
 		{
-			DskCapSkMainForm bob = Ui.OpenMain("bob");
-			DskCapSkMainForm alice = Ui.OpenMain("alice");
-			try
+			Ui.WithConnectedPair((alice, bob) =>
 			{
-				Assert.Contains("bob" + Ui.Run, Ui.Find<ComboBox>(alice, "cbBox_UserList").Items.Cast<object>());
-				Ui.Connect(alice, bob);
 				foreach (DskCapSkMainForm form in new[] { alice, bob })
 				{
 					Assert.Equal("切断", Ui.Find<Button>(form, "button_Connect").Text);
@@ -37,11 +33,7 @@ namespace DskCapSk.Tests
 					Assert.False(Ui.Find<Button>(form, "button_CaptureSend").Enabled);
 					Assert.Equal("", Ui.Panel(form, 0).Text);
 				}
-			}
-			finally
-			{
-				Ui.Close(alice, bob);
-			}
+			});
 		}
 
 		[Fact]

@@ -40,71 +40,50 @@ namespace DskCapSk.Tests
 		[Fact]
 		public void CaptureAndSendReachesTheOtherSideAtTheChosenScale()
 		{
-			DskCapSkMainForm bob = Ui.OpenMain("bob");
-			DskCapSkMainForm alice = Ui.OpenMain("alice");
-			try
+			Ui.WithConnectedPair((alice, bob) =>
 			{
-				Ui.Connect(alice, bob);
-				SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
-				Assert.Contains("Sending: Request\n", Log(alice));
-				Assert.Contains("Received: Request/Sending: Ack\n", Log(bob));
-				Assert.Contains("Receiving: Done\n", Log(bob));
+			SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
+			Assert.Contains("Sending: Request\n", Log(alice));
+			Assert.Contains("Received: Request/Sending: Ack\n", Log(bob));
+			Assert.Contains("Receiving: Done\n", Log(bob));
 
-				Ui.Find<ComboBox>(bob, "cbBox_ImageSize").SelectedIndex = 8;	// 20%
-				SendAndReceive(bob, alice, Ui.Find<Button>(bob, "button_CaptureSend").PerformClick, Scaled(0.2f));
-			}
-			finally
-			{
-				Ui.Close(alice, bob);
-			}
+			Ui.Find<ComboBox>(bob, "cbBox_ImageSize").SelectedIndex = 8;	// 20%
+			SendAndReceive(bob, alice, Ui.Find<Button>(bob, "button_CaptureSend").PerformClick, Scaled(0.2f));
+			});
 		}
 
 		[Fact]
 		public void TimerSendingSendsEveryIntervalUntilStopped()
 		{
-			DskCapSkMainForm bob = Ui.OpenMain("bob");
-			DskCapSkMainForm alice = Ui.OpenMain("alice");
-			try
+			Ui.WithConnectedPair((alice, bob) =>
 			{
-				Ui.Connect(alice, bob);
-				// The two warnings were answered in an earlier run of the timer.
-				Ui.SetField(alice, "_warning", false);
-				Ui.SetField(alice, "_warn_tm", false);
-				Ui.Find<NumericUpDown>(alice, "numUD_Interval").Value = 20;
-				CheckBox timer = Ui.Find<CheckBox>(alice, "checkBox_TimerSend");
-				SendAndReceive(alice, bob, () => timer.Checked = true, Scaled(0.5f));
-				Assert.Equal("タイマー停止", timer.Text);
-				Assert.Equal("定期送信", Ui.Panel(alice, 1).Text);
+			// The two warnings were answered in an earlier run of the timer.
+			Ui.SetField(alice, "_warning", false);
+			Ui.SetField(alice, "_warn_tm", false);
+			Ui.Find<NumericUpDown>(alice, "numUD_Interval").Value = 20;
+			CheckBox timer = Ui.Find<CheckBox>(alice, "checkBox_TimerSend");
+			SendAndReceive(alice, bob, () => timer.Checked = true, Scaled(0.5f));
+			Assert.Equal("タイマー停止", timer.Text);
+			Assert.Equal("定期送信", Ui.Panel(alice, 1).Text);
 
-				timer.Checked = false;
-				Assert.False(Ui.Field<System.Timers.Timer>(alice, "timer_Capture").Enabled);
-				Assert.Equal("送信停止", Ui.Panel(alice, 1).Text);
-			}
-			finally
-			{
-				Ui.Close(alice, bob);
-			}
+			timer.Checked = false;
+			Assert.False(Ui.Field<System.Timers.Timer>(alice, "timer_Capture").Enabled);
+			Assert.Equal("送信停止", Ui.Panel(alice, 1).Text);
+			});
 		}
 
 		[Fact]
 		public void AReopenRequestAfterARequestTimeoutReopensTheStream()
 		{
-			DskCapSkMainForm bob = Ui.OpenMain("bob");
-			DskCapSkMainForm alice = Ui.OpenMain("alice");
-			try
+			Ui.WithConnectedPair((alice, bob) =>
 			{
-				Ui.Connect(alice, bob);
-				Ui.Call(alice, "timer_SendRequest_Tick", null, EventArgs.Empty);
-				Ui.PumpUntil(() => Log(alice).Contains("Stream Reopened") && Log(bob).Contains("Stream Reopened"));
-				Assert.Contains("Received: ReopenRequest", Log(bob));
-				Assert.Equal("alice" + Ui.Run, Ui.Panel(bob, 0).Text);
+			Ui.Call(alice, "timer_SendRequest_Tick", null, EventArgs.Empty);
+			Ui.PumpUntil(() => Log(alice).Contains("Stream Reopened") && Log(bob).Contains("Stream Reopened"));
+			Assert.Contains("Received: ReopenRequest", Log(bob));
+			Assert.Equal("alice" + Ui.Run, Ui.Panel(bob, 0).Text);
 
-				SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
-			}
-			finally
-			{
-				Ui.Close(alice, bob);
-			}
+			SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
+			});
 		}
 
 		[Fact]

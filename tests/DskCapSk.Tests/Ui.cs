@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -71,9 +72,26 @@ namespace DskCapSk.Tests
 		{
 			ComboBox users = Find<ComboBox>(a, "cbBox_UserList");
 			Call(users, "OnClick", EventArgs.Empty);
+			Assert.Contains("bob" + Run, users.Items.Cast<object>());
 			users.SelectedItem = "bob" + Run;
 			Find<Button>(a, "button_Connect").PerformClick();
 			PumpUntil(() => Panel(a, 0).Text == "bob" + Run && Panel(b, 0).Text == "alice" + Run);
+		}
+
+		// Runs the body with alice connected to bob, and closes both after it.
+		public static void WithConnectedPair(Action<DskCapSkMainForm, DskCapSkMainForm> body)
+		{
+			DskCapSkMainForm bob = OpenMain("bob");
+			DskCapSkMainForm alice = OpenMain("alice");
+			try
+			{
+				Connect(alice, bob);
+				body(alice, bob);
+			}
+			finally
+			{
+				Close(alice, bob);
+			}
 		}
 
 		public static void Close(params Form[] forms)
