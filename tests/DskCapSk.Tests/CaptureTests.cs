@@ -70,8 +70,7 @@ namespace DskCapSk.Tests
 		[Fact]
 		public void RegionModeTakesTheDragInScreenCoordinates()
 		{
-			DskCapSkMainForm form = Ui.OpenMain("carol");
-			try
+			Ui.WithMain("carol", form =>
 			{
 				CaptureRegion region = Ui.Field<CaptureRegion>(form, "_cap_region");
 				Point origin = form.PointToScreen(Point.Empty);
@@ -92,11 +91,7 @@ namespace DskCapSk.Tests
 				region.SetStartPosition(new Point(50, 50));
 				region.SetEndPosition(new Point(40, 30));
 				Assert.Equal(new Rectangle(origin.X + 50, origin.Y + 50, 2, 2), region.Region);
-			}
-			finally
-			{
-				Ui.Close(form);
-			}
+			});
 		}
 
 		[Fact]
@@ -109,16 +104,11 @@ namespace DskCapSk.Tests
 			Ui.PumpUntil(() => DateTime.Now > until);
 			Ui.Close(form);
 
-			form = Ui.OpenMain("carol");
-			try
+			Ui.WithMain("carol", restored =>
 			{
-				Assert.Equal(new Point(123, 145), form.Location);
-				Assert.Equal(8, Ui.Find<ComboBox>(form, "cbBox_ImageSize").SelectedIndex);
-			}
-			finally
-			{
-				Ui.Close(form);
-			}
+				Assert.Equal(new Point(123, 145), restored.Location);
+				Assert.Equal(8, Ui.Find<ComboBox>(restored, "cbBox_ImageSize").SelectedIndex);
+			});
 		}
 	}
 }

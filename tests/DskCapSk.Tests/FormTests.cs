@@ -18,8 +18,7 @@ namespace DskCapSk.Tests
 		[Fact]
 		public void MainFormLoadsTextsFromLocalStringAndShowsMessengerStatus()
 		{
-			DskCapSkMainForm form = Ui.OpenMain("alice");
-			try
+			Ui.WithMain("alice", form =>
 			{
 				Assert.Equal("接続", Ui.Find<Button>(form, "button_Connect").Text);
 				Assert.Equal("タイマー送信", Ui.Find<CheckBox>(form, "checkBox_TimerSend").Text);
@@ -27,18 +26,13 @@ namespace DskCapSk.Tests
 				Assert.Equal("受信停止", Ui.Panel(form, 2).Text);
 				Assert.True(Ui.Find<RadioButton>(form, "radButton_FullScreen").Checked);
 				Assert.NotNull(form.Icon);
-			}
-			finally
-			{
-				Ui.Close(form);
-			}
+			});
 		}
 
 		[Fact]
 		public void LogButtonShowsTheLogWindowAndClosingItUnchecksTheButton()
 		{
-			DskCapSkMainForm form = Ui.OpenMain("alice");
-			try
+			Ui.WithMain("alice", form =>
 			{
 				CheckBox log_button = Ui.Find<CheckBox>(form, "chkBox_ViewLogWin");
 				LogForm log = form.OwnedForms.OfType<LogForm>().Single();
@@ -47,11 +41,7 @@ namespace DskCapSk.Tests
 				log.Close();
 				Assert.False(log_button.Checked);
 				Assert.False(log.Visible);
-			}
-			finally
-			{
-				Ui.Close(form);
-			}
+			});
 		}
 
 		[Fact]
@@ -96,8 +86,7 @@ namespace DskCapSk.Tests
 		[Fact]
 		public void AlwaysOnTopMenusToggleTopMost()
 		{
-			DskCapSkMainForm form = Ui.OpenMain("alice");
-			try
+			Ui.WithMain("alice", form =>
 			{
 				form.ContextMenu.MenuItems[0].PerformClick();
 				Assert.True(form.TopMost);
@@ -112,11 +101,7 @@ namespace DskCapSk.Tests
 				}
 				form.ContextMenu.MenuItems[0].PerformClick();
 				Assert.False(form.TopMost);
-			}
-			finally
-			{
-				Ui.Close(form);
-			}
+			});
 		}
 	}
 }

@@ -78,6 +78,20 @@ namespace DskCapSk.Tests
 			PumpUntil(() => Panel(a, 0).Text == "bob" + Run && Panel(b, 0).Text == "alice" + Run);
 		}
 
+		// Runs the body with a main form attached as the given user, and closes it after it.
+		public static void WithMain(string handle, Action<DskCapSkMainForm> body)
+		{
+			DskCapSkMainForm form = OpenMain(handle);
+			try
+			{
+				body(form);
+			}
+			finally
+			{
+				Close(form);
+			}
+		}
+
 		// Runs the body with alice connected to bob, and closes both after it.
 		public static void WithConnectedPair(Action<DskCapSkMainForm, DskCapSkMainForm> body)
 		{
