@@ -212,13 +212,13 @@ namespace DskCapSk.Skype
 					WaitResponse(DataTransferThread.RequestTimelimit);
 					sr.Close();
 
-					_owner.OnSendingDone();
+					_owner.BeginInvoke(new System.Windows.Forms.MethodInvoker(_owner.OnSendingDone));
 				}
 				catch(Exception ex)
 				{
 					if(sr != null)
 						sr.Close();
-					_owner.OnSendingError(ex.Message);
+					_owner.BeginInvoke(new Action<string>(_owner.OnSendingError), ex.Message);
 				}
 			}
 		}

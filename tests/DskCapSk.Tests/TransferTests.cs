@@ -42,6 +42,10 @@ namespace DskCapSk.Tests
 		{
 			Ui.WithConnectedPair((alice, bob) =>
 			{
+			// Alice's log window is shown and full, so the sending thread's last line scrolls it.
+			Ui.Find<CheckBox>(alice, "chkBox_ViewLogWin").Checked = true;
+			for (int i = 0; i < 40; i++)
+				Ui.Field<LogForm>(alice, "_log_win").Append("line " + i);
 			SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
 			Assert.Contains("Sending: Request\n", Log(alice));
 			Assert.Contains("Received: Request/Sending: Ack\n", Log(bob));

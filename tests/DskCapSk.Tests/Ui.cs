@@ -31,13 +31,17 @@ namespace DskCapSk.Tests
 			return form;
 		}
 
+		// Runs the message loop, as the program's Application.Run does, until done or the time is up.
 		public static void PumpUntil(Func<bool> done, int seconds = 30)
 		{
 			DateTime limit = DateTime.Now.AddSeconds(seconds);
-			while (!done() && DateTime.Now < limit)
+			ApplicationContext loop = new ApplicationContext();
+			using (System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer())
 			{
-				Application.DoEvents();
-				Thread.Sleep(10);
+				poll.Interval = 10;
+				poll.Tick += delegate { if (done() || DateTime.Now >= limit) loop.ExitThread(); };
+				poll.Start();
+				Application.Run(loop);
 			}
 			Assert.True(done(), "timed out");
 		}
