@@ -220,7 +220,6 @@ namespace DskCapSk
 			// cbBox_ImageSize
 			this.cbBox_ImageSize.DropDownStyle = ComboBoxStyle.DropDownList;
 			this.cbBox_ImageSize.Font = new System.Drawing.Font("MS UI Gothic", 9.75f, FontStyle.Regular, GraphicsUnit.Point, ((Byte)(128)));
-			this.cbBox_ImageSize.ItemHeight = 13;
 			this.cbBox_ImageSize.Items.AddRange(new Object[] {
 												  "100%",
 												  " 90%",
