@@ -530,11 +530,11 @@ namespace DskCapSk.Capture
 			int x = end.X - _region.X;
 			int y = end.Y - _region.Y;
 
-			// Sizes are kept at 2 pixels or more, so a drag behind the start point never gives a
-			// zero or negative size.
-			if (x < 2)
+			// Sizes are kept at 2 pixels or more either way; a drag behind the start point gives a
+			// negative size, which SetEndPosition turns over.
+			if (Math.Abs(x) < 2)
 				x = 2;
-			if (y < 2)
+			if (Math.Abs(y) < 2)
 				y = 2;
 
 			_region.Width = x;

@@ -142,12 +142,19 @@ int SetROP2(void *hdc, int mode)
 	return previous;
 }
 
-/* With R2_XORPEN the area is inverted over all windows, so drawing it twice restores it. */
+/*
+ * With R2_XORPEN the area is inverted over all windows, so drawing it twice restores it.
+ * As in Win32, a right or bottom edge before the left or top one draws the same rectangle.
+ */
 int Rectangle(void *hdc, int left, int top, int right, int bottom)
 {
 	Display *d = get_display();
 	XGCValues values;
 	GC gc;
+	int swap;
+
+	if (right < left) { swap = left; left = right; right = swap; }
+	if (bottom < top) { swap = top; top = bottom; bottom = swap; }
 
 	values.function = rop2 == R2_XORPEN ? GXxor : GXcopy;
 	values.foreground = WhitePixel(d, DefaultScreen(d)) | BlackPixel(d, DefaultScreen(d));

@@ -87,10 +87,11 @@ namespace DskCapSk.Tests
 				region.SetEndPosition(new Point(110, 70));
 				Assert.Equal(new Rectangle(origin.X + 10, origin.Y + 20, 100, 50), region.Region);
 
-				// A drag behind the start keeps the 2-pixel minimum.
+				// A drag up and to the left of the start takes the dragged rectangle.
 				region.SetStartPosition(new Point(50, 50));
+				region.DrawDragBox(new Point(45, 40));
 				region.SetEndPosition(new Point(40, 30));
-				Assert.Equal(new Rectangle(origin.X + 50, origin.Y + 50, 2, 2), region.Region);
+				Assert.Equal(new Rectangle(origin.X + 40, origin.Y + 30, 10, 20), region.Region);
 			});
 		}
 
