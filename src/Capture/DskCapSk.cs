@@ -62,6 +62,9 @@ namespace DskCapSk.Capture
 			[DllImport("user32.dll")]
 			public static extern IntPtr GetWindowDC(IntPtr hWnd);
 
+			[DllImport("user32.dll")]
+			public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
 			[DllImport("gdi32.dll")]
 			public static extern ulong BitBlt(IntPtr hDestDC
 				, int x, int y, int nWidth
@@ -131,6 +134,8 @@ namespace DskCapSk.Capture
 
 			// The HDC must be released before the Graphics object is used again for drawing.
 			g.ReleaseHdc(hdc);
+			NativeMethods.ReleaseDC(NativeMethods.GetDesktopWindow(), desktophDC);
+			g.Dispose();
 		}
 		
 		// scaling
@@ -141,6 +146,7 @@ namespace DskCapSk.Capture
 			// Drawing into _cap_scaled_rect stretches the whole source buffer into the smaller or
 			// larger output bitmap.
 			g.DrawImage(src_image, dst_rect);		// scaling by the DrawImage
+			g.Dispose();
 		}
 
 		// Encode the image and output to the base64 file
@@ -464,6 +470,8 @@ namespace DskCapSk.Capture
 			NativeMethods.Rectangle(hdc, _region.Left, _region.Top,
 				_region.Right, _region.Bottom);
 			NativeMethods.SetROP2(hdc, saveROP);
+			CaptureDriver.NativeMethods.ReleaseDC(
+				CaptureDriver.NativeMethods.GetDesktopWindow(), hdc);
 
 			// for a invert rectangle setting
 			if(this._region.Width < 0)
@@ -509,6 +517,8 @@ namespace DskCapSk.Capture
 				_region.Right, _region.Bottom);
 
 			NativeMethods.SetROP2(hdc, saveROP);
+			CaptureDriver.NativeMethods.ReleaseDC(
+				CaptureDriver.NativeMethods.GetDesktopWindow(), hdc);
 		}
 		
 		// support function
@@ -519,10 +529,13 @@ namespace DskCapSk.Capture
 
 			IntPtr hdc = CaptureDriver.NativeMethods.GetWindowDC(
 				CaptureDriver.NativeMethods.GetDesktopWindow());
-			NativeMethods.SetROP2(hdc, NativeMethods.R2_XORPEN);
+			int saveROP = NativeMethods.SetROP2(hdc, NativeMethods.R2_XORPEN);
 			NativeMethods.Rectangle(hdc,
 				_region.Left, _region.Top,
 				_region.Right, _region.Bottom);
+			NativeMethods.SetROP2(hdc, saveROP);
+			CaptureDriver.NativeMethods.ReleaseDC(
+				CaptureDriver.NativeMethods.GetDesktopWindow(), hdc);
 		}
 		private void SetRectangleSize(Point end)
 		{

@@ -89,6 +89,12 @@ void *GetWindowDC(void *hwnd)
 	return hwnd;
 }
 
+/* The desktop window's DC is the root window itself: there is nothing to free. */
+int ReleaseDC(void *hwnd, void *hdc)
+{
+	return 1;
+}
+
 /* Copies the screen area at (xs, ys) of the window hsrc into the libgdiplus graphics hdest. */
 unsigned long BitBlt(void *hdest, int x, int y, int w, int h, void *hsrc, int xs, int ys,
 	int rop)
