@@ -144,9 +144,10 @@ namespace DskCapSk.Skype
 			{
 				while(!_end)
 				{
-					// The wait runs with the lock released; any producer that pulses before this
-					// thread waits is missed.
-					Monitor.Wait(_msg_que);
+					// The wait runs with the lock released. A message queued before this thread
+					// waits is taken without waiting, since its pulse found no waiter.
+					if(_msg_que.Count == 0)
+						Monitor.Wait(_msg_que);
 
 					string cmd;
 					if((cmd = GetQueueMessage()) != null)

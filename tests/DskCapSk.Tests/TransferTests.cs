@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using DskCapSk.Capture;
 using DskCapSk.Skype;
@@ -88,6 +89,17 @@ namespace DskCapSk.Tests
 
 			SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
 			});
+		}
+
+		[Fact]
+		public void AnExitQueuedBeforeTheSendingThreadWaitsEndsIt()
+		{
+			DataTransferThread transfer = new DataTransferThread(null, "temp/TxImageB64.xml", null);
+			transfer.Exit();
+			Thread thread = new Thread(transfer.SendThread);
+			thread.IsBackground = true;
+			thread.Start();
+			Assert.True(thread.Join(5000));
 		}
 
 		[Fact]
