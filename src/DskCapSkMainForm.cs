@@ -1180,8 +1180,9 @@ namespace DskCapSk
 			{
 				_log_win.Append("Receiving: " + e.Message);
 				// A chunk that fails to parse is answered with an error reply, and the receive
-				// flag stays set until a later chunk or a timeout clears it.
+				// flag stays set until a later chunk or the data timeout, re-armed here, clears it.
 				_data_trans.SendDataError(stream);
+				timer_RecvData.Start();
 				this.sbPanel_RxStatus.Text = _res_manager.GetString("sbpRxRun");
 				this.ResetCaptureSendButtonStatus();
 				return;

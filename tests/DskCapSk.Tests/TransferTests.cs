@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DskCapSk.Capture;
 using DskCapSk.Skype;
+using SKYPEAPILib;
 using Xunit;
 
 namespace DskCapSk.Tests
@@ -88,6 +89,20 @@ namespace DskCapSk.Tests
 			Assert.Equal("alice" + Ui.Run, Ui.Panel(bob, 0).Text);
 
 			SendAndReceive(alice, bob, Ui.Find<Button>(alice, "button_CaptureSend").PerformClick, Scaled(0.5f));
+			});
+		}
+
+		[Fact]
+		public void AChunkThatFailsToParseLeavesTheReceiveToTheDataTimeout()
+		{
+			Ui.WithConnectedPair((alice, bob) =>
+			{
+			App2AppStream stream = Ui.Field<SkypeControl>(bob, "_skp_ctrl").Stream;
+			Ui.Field<System.Windows.Forms.Timer>(bob, "timer_RecvData").Interval = 1000;
+			Ui.Call(bob, "OnReceiveSendRequest", stream);
+			Ui.Call(bob, "OnReceived", stream, "not an image");
+			Ui.PumpUntil(() => Log(bob).EndsWith("Receiving: Data Timeout\n"));
+			SendAndReceive(bob, alice, Ui.Find<Button>(bob, "button_CaptureSend").PerformClick, Scaled(0.5f));
 			});
 		}
 
