@@ -516,7 +516,7 @@ namespace DskCapSk
 					// Assembly locations may use forward slashes, so they are normalised before
 					// comparing with the module path.
 					if (Assembly.GetExecutingAssembly().Location.Replace("/", "\\") ==
-						my_process.MainModule.FileName)
+						p.MainModule.FileName)
 					{
 						return true;
 					}
