@@ -1422,6 +1422,7 @@ namespace DskCapSk
 		{
 			VersionDialog dlg = new VersionDialog();
 			dlg.ShowDialog(this);
+			dlg.Dispose();
 		}
 
 		private void menu_AlwaysTop_Click(object sender, System.EventArgs e)

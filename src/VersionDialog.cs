@@ -42,9 +42,13 @@ namespace DskCapSk
 					components.Dispose();
 				}
 				
-				// The image is detached before base disposal.
+				// The image and icon are detached before base disposal, then disposed.
+				Image image = this.label_AppIcon.Image;
+				Icon icon = this.Icon;
 				this.label_AppIcon.Image = null;
 				this.Icon = null;
+				image.Dispose();
+				icon.Dispose();
 			}
 			base.Dispose( disposing );
 		}
