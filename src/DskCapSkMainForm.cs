@@ -460,7 +460,7 @@ namespace DskCapSk
 			this.Text = "DesktopCapture for Skype";
 			this.MouseDown += new MouseEventHandler(this.DskCapSkMainForm_MouseDown);
 			this.Closing += new CancelEventHandler(this.DskCapSkMainForm_Closing);
-			this.Load += new EventHandler(this.DskTopSkMainForm_Load);
+			this.Load += new EventHandler(this.DskCapSkMainForm_Load);
 			this.MouseUp += new MouseEventHandler(this.DskCapSkMainForm_MouseUp);
 			this.MouseMove += new MouseEventHandler(this.DskCapSkMainForm_MouseMove);
 			
@@ -527,7 +527,7 @@ namespace DskCapSk
 		
 		#region Form handler
 
-		private void DskTopSkMainForm_Load(object sender, System.EventArgs e)
+		private void DskCapSkMainForm_Load(object sender, System.EventArgs e)
 		{
 			this.checkBox_TimerSend.Text = _res_manager.GetString("btnTimerSend"); 
 			this.button_Connect.Text = _res_manager.GetString("btnConnect"); 
