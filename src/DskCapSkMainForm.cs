@@ -870,7 +870,7 @@ namespace DskCapSk
 					this.sbPanel_TxStatus.Text = _res_manager.GetString("sbpTxSend");
 					_cap_drv.Capture(_cap_region, _cap_scaling_factor);
 					this.ViewSendImage(_cap_drv.GetCapturedImage);
-					this.DataSending_Proc1(stream);
+					this.DataSending_Request(stream);
 				}
 				catch(Exception ex)
 				{
@@ -916,7 +916,7 @@ namespace DskCapSk
 					this.sbPanel_TxStatus.Text = _res_manager.GetString("sbpTxSend");
 					_cap_drv.Capture(_cap_region, _cap_scaling_factor);
 					this.ViewSendImage(_cap_drv.GetCapturedImage);
-					this.DataSending_Proc1(stream);
+					this.DataSending_Request(stream);
 				}
 				catch(Exception ex)
 				{
@@ -989,10 +989,10 @@ namespace DskCapSk
 		}
 
 		/// <summary>
-		/// Step 1 of a send: mark the send busy and ask the peer to accept. timer_SendRequest
+		/// Marks the send busy and asks the peer to accept. timer_SendRequest
 		/// cancels the send if no ack arrives within 10 s.
 		/// </summary>
-		private void DataSending_Proc1(App2AppStream stream)
+		private void DataSending_Request(App2AppStream stream)
 		{
 			this._send_processing = true;
 			_log_win.Append("Sending: Request");
@@ -1007,15 +1007,15 @@ namespace DskCapSk
 			if (_send_processing)
 			{
 				_log_win.Append("Received: Ack");
-				DataSending_Proc2();
+				DataSending_Data();
 			}
 		}
 
 		/// <summary>
-		/// Step 2: the ack came in, so the request timeout is stopped and the worker thread streams
+		/// The ack came in, so the request timeout is stopped and the worker thread streams
 		/// the captured file.
 		/// </summary>
-		private void DataSending_Proc2()
+		private void DataSending_Data()
 		{
 			_log_win.Append("Sending: Data");
 			timer_SendRequest.Stop();
@@ -1041,20 +1041,20 @@ namespace DskCapSk
 		internal void OnSendingDone()
 		{
 			_log_win.Append("Sending: Done");
-			DataSending_Proc3();
+			DataSending_End();
 		}
 
 		internal void OnSendingError(string message)
 		{
 			_log_win.Append("Sending: " + message);
-			DataSending_Proc3();
+			DataSending_End();
 		}
 
 		/// <summary>
-		/// Step 3: shared by success, failure and cancel paths. It clears the busy flag so the next
+		/// Shared by success, failure and cancel paths. It clears the busy flag so the next
 		/// capture can start.
 		/// </summary>
-		private void DataSending_Proc3()
+		private void DataSending_End()
 		{
 			_send_processing = false;
 			ResetCaptureSendButtonStatus();
@@ -1103,7 +1103,7 @@ namespace DskCapSk
 			timer_SendRequest.Stop();
 			_log_win.Append("Sending: " + reason);
 			_data_trans_thread.CancelSending();
-			DataSending_Proc3();
+			DataSending_End();
 		}
 
 		internal void OnReceiveReopenRequest()
