@@ -593,8 +593,7 @@ namespace DskCapSk
 		private void LoadSettings()
 		{
 			SettingsSerializer serializer = new SettingsSerializer();
-			bool ret = serializer.Deserialize();
-			if (ret)
+			if (serializer.Deserialize())
 			{
 				GlobalSettings global_settings = serializer.Settings.GlobalSettings;
 				this.Location = global_settings.Location;
@@ -687,12 +686,12 @@ namespace DskCapSk
 
 		private void cbBox_ImageSize_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			float divider = (float)this.cbBox_ImageSize.MaxDropDownItems;
+			float divider = this.cbBox_ImageSize.MaxDropDownItems;
 			// Maps the list index to a scale factor, using the ten-item drop-down count as the
 			// divisor base. Index 0 ("100%") gives (10 - 0) / 10 = 1.0, and index 5 (" 50%") gives
 			// (10 - 5) / 10 = 0.5. This only holds while MaxDropDownItems equals the number of
 			// size entries.
-			this._cap_scaling_factor = (divider - (float)this.cbBox_ImageSize.SelectedIndex) / 10.0f;
+			this._cap_scaling_factor = (divider - this.cbBox_ImageSize.SelectedIndex) / 10.0f;
 		}
 		
 		private void numUD_Interval_ValueChanged(object sender, System.EventArgs e)

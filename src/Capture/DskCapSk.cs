@@ -476,15 +476,13 @@ namespace DskCapSk.Capture
 			// for a invert rectangle setting
 			if(this._region.Width < 0)
 			{
-				int dir = _region.Width;
 				_region.X = _region.Right;
-				_region.Width = -dir;
+				_region.Width = -_region.Width;
 			}
 			if(this._region.Height < 0)
 			{
-				int dir = _region.Height;
 				_region.Y = _region.Bottom;
-				_region.Height = -dir;
+				_region.Height = -_region.Height;
 			}
 		}
 
