@@ -279,7 +279,7 @@ namespace DskCapSk.Skype
                     _owner.OnStatusChanged("Sending: ReopenRequest");
                     // The peer receives this text in its data handler and raises
                     // OnReceiveReopenRequest there.
-                    _skp_appstream.WriteData("REOPEN_REQUEST");
+                    _skp_appstream.WriteData(DataTransfer.REOPEN_REQUEST);
                 }
                 catch { }
             }
@@ -434,19 +434,19 @@ namespace DskCapSk.Skype
             // extra characters, is passed on as payload to OnReceived.
             switch (Data)
             {
-                case "SEND_REQUEST":
+                case DataTransfer.SEND_REQUEST:
                     _owner.OnReceiveSendRequest(Stream);
                     break;
-                case "SEND_REQUEST_ACK":
+                case DataTransfer.SEND_REQUEST_ACK:
                     _owner.OnReceiveSendRequestAck();
                     break;
-                case "DATA_OK":
+                case DataTransfer.DATA_OK:
                     _owner.OnReceiveDataOK();
                     break;
-                case "DATA_ERROR":
+                case DataTransfer.DATA_ERROR:
                     _owner.OnReceiveDataError();
                     break;
-                case "REOPEN_REQUEST":
+                case DataTransfer.REOPEN_REQUEST:
                     _owner.OnReceiveReopenRequest();
                     break;
                 default:
