@@ -216,11 +216,8 @@ namespace DskCapSk.Skype
                     // not throw. The later AppStreamClosed event then finds no held stream and
                     // only reports status.
                     _skp_appstream.Disconnect();
-                    {
-                        _skp_appstream = null;
-                        _owner.OnStreamClosed();
-                    }
-
+                    _skp_appstream = null;
+                    _owner.OnStreamClosed();
                 }
                 catch (Exception ex)
                 {
@@ -360,20 +357,18 @@ namespace DskCapSk.Skype
                 return;
             }
             _skp_appstream = Stream;
+            // The flag is cleared here, so only the first open after a reopen counts as a
+            // reopen.
+            if (_stream_reopening > 0)
             {
-                // The flag is cleared here, so only the first open after a reopen counts as a
-                // reopen.
-                if (_stream_reopening > 0)
-                {
-                    _stream_reopening = 0;
-                    _owner.OnStatusChanged("Stream Reopened: " + GetStreamID(Stream));
-                    _owner.OnStreamReopened(Stream);
-                }
-                else
-                {
-                    _owner.OnStatusChanged("Stream Opened: " + GetStreamID(Stream));
-                    _owner.OnStreamOpened(Stream);
-                }
+                _stream_reopening = 0;
+                _owner.OnStatusChanged("Stream Reopened: " + GetStreamID(Stream));
+                _owner.OnStreamReopened(Stream);
+            }
+            else
+            {
+                _owner.OnStatusChanged("Stream Opened: " + GetStreamID(Stream));
+                _owner.OnStreamOpened(Stream);
             }
         }
 
