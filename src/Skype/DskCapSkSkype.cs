@@ -152,9 +152,7 @@ namespace DskCapSk.Skype
 					string cmd;
 					if((cmd = GetQueueMessage()) != null)
 					{
-						// IsInterned returns the interned literal, letting the switch match queued
-						// strings against the constants.
-						switch(string.IsInterned(cmd))
+						switch(cmd)
 						{
 							case START_SENDING:
 								Send();
@@ -236,7 +234,7 @@ namespace DskCapSk.Skype
 				string cmd;
 				if((cmd = GetQueueMessage()) != null)
 				{
-					switch(string.IsInterned(cmd))
+					switch(cmd)
 					{
 						case DataTransferThread.DATA_OK:
 							return;
