@@ -225,9 +225,10 @@ namespace DskCapSk.Skype
 		{
 			lock(_msg_que)
 			{
-				// Any message pulsed in before this wait began is not noticed; with no later pulse
-				// the wait times out.
-				if(!System.Threading.Monitor.Wait(_msg_que, limit_time))
+				// A message queued while this thread was not waiting is taken without waiting,
+				// since its pulse found no waiter.
+				if(_msg_que.Count == 0 &&
+					!System.Threading.Monitor.Wait(_msg_que, limit_time))
 					// Timeout
 					throw new Exception("Response Timeout");
 

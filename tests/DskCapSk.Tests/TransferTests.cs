@@ -107,9 +107,11 @@ namespace DskCapSk.Tests
 		}
 
 		[Fact]
-		public void AnExitQueuedBeforeTheSendingThreadWaitsEndsIt()
+		public void MessagesQueuedBeforeTheSendingThreadWaitsAreTaken()
 		{
 			DataTransferThread transfer = new DataTransferThread(null, "temp/TxImageB64.xml", null);
+			Ui.Call(transfer, "OnReceiveDataOK");
+			Ui.Call(transfer, "WaitResponse", 100);	// the reply came before the wait for it
 			transfer.Exit();
 			Thread thread = new Thread(transfer.SendThread);
 			thread.IsBackground = true;
